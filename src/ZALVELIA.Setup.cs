@@ -9,9 +9,13 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 
 internal sealed class ModFile {
     public string entry;
@@ -144,4 +148,44 @@ internal sealed class OpenWG : IDisposable {
         // never makes disposal throw.
         try { File.Delete(Path.Combine(temporary, "openwg.utils.dll")); Directory.Delete(temporary, false); } catch {}
     }
+}
+
+internal static class Package {
+    public const string AppName = "ZALVELIA";
+    public static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+    public static readonly Manifest Manifest = Json.Deserialize<Manifest>(new StreamReader(Resource("ZALVELIA.Manifest")).ReadToEnd());
+    private static Stream Resource(string name) { return Assembly.GetExecutingAssembly().GetManifestResourceStream(name); }
+    private static ZipArchive Payload() { return new ZipArchive(Resource("ZALVELIA.Payload")); }
+    private static bool Same(byte[] hash, string hex) { return BitConverter.ToString(hash).Replace("-","")==hex.ToUpper(); }
+    private static string Target(Game g, string path) { return Path.Combine(g.path, path.Replace("{mods}",g.mods).Replace("{resmods}",g.resmods)); }
+    private static byte[] Read(ZipArchive zip, ModFile f) { var m=new MemoryStream(); using(var s=zip.GetEntry(f.entry).Open()) s.CopyTo(m); if(m.Length!=f.size||!Same(SHA256.Create().ComputeHash(m.ToArray()),f.sha256)) throw new InvalidDataException("Файл пакета повреждён: "+f.entry); return m.ToArray(); }
+    public static void Verify() { var c=X509Certificate.CreateFromSignedFile(Assembly.GetExecutingAssembly().Location); if(!Same(c.GetCertHash(),Manifest.certificateThumbprint)||!Same(SHA256.Create().ComputeHash(c.GetRawCertData()),Manifest.certificateSha256)) throw new CryptographicException("Установщик подписан чужим сертификатом."); using(var z=Payload()) foreach(var f in Manifest.vendors.SelectMany(v=>v.files)) Read(z,f); }
+    public static void Install(OpenWG ow, Game game, Action<int,string> state) {
+        if (ow.Running(game)) throw new InvalidOperationException("Закройте игру перед установкой.");
+        var v=Manifest.vendors.FirstOrDefault(x=>x.id==game.vendor.ToString()&&ow.Matches(game,x.versionPattern)); if(v==null) throw new InvalidOperationException("Эта версия клиента не поддерживается.");
+        foreach(var p in Manifest.removeBeforeInstall.Select(x=>Target(game,x))) if(Directory.Exists(p)) Directory.Delete(p,true); else File.Delete(p);
+        foreach(var p in v.createDirectories) Directory.CreateDirectory(Target(game,p));
+        using(var z=Payload()) for(int i=0;i<v.files.Length;i++) { var f=v.files[i]; var t=Target(game,f.destination); state(i*100/v.files.Length,"Проверка · "+Path.GetFileName(t)); var b=Read(z,f); if(!(v.preserveExistingFiles.Contains(f.destination)&&File.Exists(t))) File.WriteAllBytes(t,b); }
+    }
+}
+
+internal sealed class SetupWindow : Window {
+    private readonly OpenWG ow; private readonly bool render, en=Package.Manifest.language=="en"; private ListBox list;
+    public SetupWindow(OpenWG ow, bool render) {
+        this.ow=ow; this.render=render; Title=Package.AppName; Width=640; Height=420; var w=Package.Manifest.welcome;
+        var link=new Hyperlink(new Run(w.offerText.For(en,Package.Manifest.website))); link.Click+=(s,e)=>System.Diagnostics.Process.Start(Package.Manifest.website);
+        var offer=Label(w.offerLead.For(en,"")+" ",14); offer.Inlines.Add(link);
+        Screen(Label(w.headline.For(en,Package.Manifest.name),24), Label(w.recommendation.For(en,""),14), offer, Command(w.continueText.For(en,Say("Далее","Next")),ShowGameScreen));
+    }
+    private string Say(string russian, string english) { return en?english:russian; }
+    private static TextBlock Label(string text, double size) { return new TextBlock { Text=text, FontSize=size, TextWrapping=TextWrapping.Wrap, Margin=new Thickness(0,0,0,14) }; }
+    private static Button Command(string text, Action click) { var b=new Button { Content=text, Padding=new Thickness(16,4,16,4), Margin=new Thickness(0,8,0,0) }; b.Click+=(s,e)=>click(); return b; }
+    private void Screen(params UIElement[] items) { var p=new StackPanel(); foreach(var i in items) p.Children.Add(i); Content=new Border { Background=Brushes.White, Padding=new Thickness(24), Child=p }; }
+    private void Show(Game g) { g.language=Package.Manifest.language; list.Items.Add(g); list.SelectedItem=g; }
+    public void ShowGameScreen() { list=new ListBox { Height=160 }; if(!render) foreach(var g in ow.Scan()) Show(g); Screen(Label(Say("Клиент игры","Game client"),20), list, Command(Say("Добавить из папки…","Add from folder…"),AddFromFolder), Command(Say("Установить","Install"),Install)); }
+    private void AddFromFolder() { using(var d=new System.Windows.Forms.FolderBrowserDialog()) if(d.ShowDialog()==System.Windows.Forms.DialogResult.OK) try { Show(ow.Add(d.SelectedPath)); } catch(IOException e) { MessageBox.Show(e.Message,Package.AppName); } }
+    private void Install() { var g=list.SelectedItem as Game; if(g==null) return; State(0,""); Task.Run(()=>Package.Install(ow,g,(p,t)=>Dispatcher.Invoke(()=>State(p,t)))).ContinueWith(t=>{ if(t.Exception==null) Finish(); else { MessageBox.Show(t.Exception.InnerException.Message,Package.AppName); ShowGameScreen(); } },TaskScheduler.FromCurrentSynchronizationContext()); }
+    public void State(int percent, string text) { Screen(new ProgressBar { Value=percent, Height=20, Margin=new Thickness(0,0,0,14) }, Label(text,14)); }
+    public void Finish() { Screen(Label(Say("Мод установлен.","The mod is installed."),20), Command(Say("Закрыть","Close"),Close)); }
+    public void Render(string path, int dpi) { var c=(FrameworkElement)Content; var size=new Size(Width,Height); c.Measure(size); c.Arrange(new Rect(size)); var b=new RenderTargetBitmap((int)(Width*dpi/96),(int)(Height*dpi/96),dpi,dpi,PixelFormats.Pbgra32); b.Render(c); var png=new PngBitmapEncoder(); png.Frames.Add(BitmapFrame.Create(b)); using(var f=File.Create(path)) png.Save(f); }
 }

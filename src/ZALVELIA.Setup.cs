@@ -163,7 +163,7 @@ internal static class Package {
     public static void Install(OpenWG ow, Game game, Action<int,string> state) {
         if (ow.Running(game)) throw new InvalidOperationException("Закройте игру перед установкой.");
         var v=Manifest.vendors.FirstOrDefault(x=>x.id==game.vendor.ToString()&&ow.Matches(game,x.versionPattern)); if(v==null) throw new InvalidOperationException("Эта версия клиента не поддерживается.");
-        foreach(var p in Manifest.removeBeforeInstall.Select(x=>Target(game,x))) if(Directory.Exists(p)) Directory.Delete(p,true); else File.Delete(p);
+        foreach(var p in Manifest.removeBeforeInstall.Select(x=>Target(game,x))) if(Directory.Exists(p)) Directory.Delete(p,true); else if(File.Exists(p)) File.Delete(p);
         foreach(var p in v.createDirectories) Directory.CreateDirectory(Target(game,p));
         using(var z=Payload()) for(int i=0;i<v.files.Length;i++) { var f=v.files[i]; var t=Target(game,f.destination); state(i*100/v.files.Length,"Проверка · "+Path.GetFileName(t)); var b=Read(z,f); if(!(v.preserveExistingFiles.Contains(f.destination)&&File.Exists(t))) File.WriteAllBytes(t,b); }
     }

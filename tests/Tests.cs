@@ -10,7 +10,7 @@ public class Tests {
     [Fact] public void VerifyPassesSignedBuildAndRefusesFileOfOtherSizeOrHash() {
         Package.Verify();
         var f=Package.Manifest.vendors[1].files[0]; var sha=f.sha256;
-        try { f.size++; Assert.Throws<InvalidDataException>(() => Package.Verify()); f.size--; f.sha256=sha.Replace('4','5'); Assert.Throws<InvalidDataException>(() => Package.Verify()); } finally { f.sha256=sha; }
+        try { f.size++; Assert.Throws<InvalidDataException>(Package.Verify); f.size--; f.sha256=sha.Replace('4','5'); Assert.Throws<InvalidDataException>(Package.Verify); } finally { f.sha256=sha; }
     }
 
     [Fact] public void ScanFindsClientsAndAddRefusesFolderWithoutOne() {

@@ -158,7 +158,7 @@ internal static class Package {
     private static ZipArchive Payload() { return new ZipArchive(Resource("ZALVELIA.Payload")); }
     private static bool Same(byte[] hash, string hex) { return BitConverter.ToString(hash).Replace("-","")==hex.ToUpper(); }
     private static string Target(Game g, string path) { return Path.Combine(g.path, path.Replace("{mods}",g.mods).Replace("{resmods}",g.resmods)); }
-    private static byte[] Read(ZipArchive zip, ModFile f) { var m=new MemoryStream(); using(var s=zip.GetEntry(f.entry).Open()) s.CopyTo(m); if(m.Length!=f.size||!Same(SHA256.Create().ComputeHash(m.ToArray()),f.sha256)) throw new InvalidDataException("Файл пакета повреждён: "+f.entry); return m.ToArray(); }
+    private static byte[] Read(ZipArchive zip, ModFile f) { var m=new MemoryStream(); using(var s=zip.GetEntry(f.entry).Open()) s.CopyTo(m); var b=m.ToArray(); if(b.Length!=f.size||!Same(SHA256.Create().ComputeHash(b),f.sha256)) throw new InvalidDataException("Файл пакета повреждён: "+f.entry); return b; }
     public static void Verify() { var c=X509Certificate.CreateFromSignedFile(Assembly.GetExecutingAssembly().Location); if(!Same(c.GetCertHash(),Manifest.certificateThumbprint)||!Same(SHA256.Create().ComputeHash(c.GetRawCertData()),Manifest.certificateSha256)) throw new CryptographicException("Установщик подписан чужим сертификатом."); using(var z=Payload()) foreach(var f in Manifest.vendors.SelectMany(v=>v.files)) Read(z,f); }
     public static void Install(OpenWG ow, Game game, Action<int,string> state) {
         if (ow.Running(game)) throw new InvalidOperationException("Закройте игру перед установкой.");

@@ -29,7 +29,7 @@ int WOT_GetClientVendor(int i) { return strcmp(c[i].realm, "RU") ? 1 : 2; }
 int WOT_GetClientLauncherFlavour(int i) { return WOT_GetClientVendor(i); }
 #define TEXT(name, field) void name(wchar *b, int size, int i) { widen(b, size, c[i].field); }
 TEXT(WOT_GetClientPathW, path) TEXT(WOT_GetClientVersionW, version) TEXT(WOT_GetClientRealmW, realm) TEXT(WOT_GetClientPathModsW, mods) TEXT(WOT_GetClientPathResmodsW, resmods)
-int WOT_AddClientW(const wchar *path) { char p[4096], list[70000]; int i = load(narrow(path, p)); snprintf(list, sizeof list, "%s:%s", getenv("OPENWG_CLIENTS") ?: "", p); if (i >= 0) setenv("OPENWG_CLIENTS", list, 1); return i; }
+int WOT_AddClientW(const wchar *path) { char p[4096], list[70000]; int i = load(narrow(path, p)); if (i >= 0) { snprintf(list, sizeof list, "%s:%s", getenv("OPENWG_CLIENTS") ?: "", p); setenv("OPENWG_CLIENTS", list, 1); } return i; }
 int WOT_ClientIsVersionMatch(int i, const wchar *pattern) { char p[4096]; return !fnmatch(narrow(pattern, p), c[i].version, 0); }
 int WOT_ClientIsStarted(int i) {
     glob_t g; char exe[4096]; size_t n = strlen(c[i].path); ssize_t k; int started = 0; glob("/proc/[0-9]*/exe", 0, NULL, &g);

@@ -22,4 +22,4 @@ internal static class Program {
             using(var ow=new OpenWG()) return app.Run(new SetupWindow(ow,false));
         } catch (Exception ex) { if (args.Length>0) { try { File.WriteAllText(args[args.Length-1]+".error.txt",ex.ToString(),System.Text.Encoding.UTF8); } catch {} return 1; } MessageBox.Show(ex.Message, Package.AppName+" · Ошибка запуска", MessageBoxButton.OK, MessageBoxImage.Hand); return 1; }
     }
-} // /Program
+}

@@ -80,8 +80,8 @@ internal sealed class Game {
     public string launcher;
     public string language;
     public string Format(string locale) {
-        string wg = vendor == 2 ? (locale == "en" ? "Mir Tankov · Lesta" : "Мир танков · Lesta") : "World of Tanks · Wargaming";
-        return wg + " · " + version + " · " + path;
+        string title = vendor == 2 ? (locale == "en" ? "Mir Tankov · Lesta" : "Мир танков · Lesta") : "World of Tanks · Wargaming";
+        return title + " · " + version + " · " + path;
     }
     public override string ToString() { return Format(language); }
 }
